@@ -76,11 +76,12 @@ namespace Selsatia.Control.Tools
 
     private static void Start( int interval, int doze, string program, string parameters )
     {
+      bool ran = false;
       System.Timers.Timer timer = new System.Timers.Timer( interval ) { AutoReset = false, };
-      timer.Elapsed += ( sender, args ) => Run( program, parameters );
+      timer.Elapsed += ( sender, args ) => { Run( program, parameters ); ran = true; };
 
       timer.Start();
-      while( timer.Enabled )
+      while( !ran )
       {
         Thread.Sleep( doze );
       }
