@@ -128,7 +128,7 @@ namespace Selsatia.Control.Tools
       {
         System.Environment.ExitCode = -1;
 
-        System.Console.WriteLine( $"{typeof(Program).FullName}{"."}Run failure:\n{e.Message}" );
+        System.Console.WriteLine( $"{typeof(Program).FullName}.Run failure:\n{e.Message}" );
       }
     }
 
